@@ -1,0 +1,106 @@
+using System.IO;
+
+/// <summary>
+/// Compresses written data with the block-sorting (Burrows-Wheeler) codec.
+/// </summary>
+internal unsafe partial class BwtCompressor : Ibss
+{
+    Stream _Stream;
+    long _Position;
+    BwtState* _State;
+    sbyte* _OutBuffer;
+    sbyte* _InBuffer;
+    int _InBufferSize;
+
+    public BwtCompressor(Stream stream, int level)
+    {
+        _Stream = stream;
+        _Position = 0L;
+        // 8192-byte output buffer; its address and size are written into the state block below.
+        _OutBuffer = (sbyte*)Module.AllocBuffer(8192u);
+        _InBuffer = null;
+        _InBufferSize = 0;
+        // 48-byte state block shared with the native codec: offset 0 is the input pointer, 4 the
+        // input count, 16 the output pointer and 20 the output space left.
+        _State = (BwtState*)Module.AllocBuffer(48u);
+        *(int*)((byte*)_State + 8) = 0;
+        *(int*)((byte*)_State + 12) = 0;
+        *(int*)((byte*)_State + 24) = 0;
+        *(int*)((byte*)_State + 28) = 0;
+        *(int*)((byte*)_State + 32) = 0;
+        *(int*)_State = 0;
+        *(int*)((byte*)_State + 4) = 0;
+        *(int*)((byte*)_State + 16) = (int)_OutBuffer;
+        *(int*)((byte*)_State + 20) = 8192;
+        *(int*)((byte*)_State + 36) = 0;
+        *(int*)((byte*)_State + 40) = 0;
+        *(int*)((byte*)_State + 44) = 0;
+        // Clamp level to the 1..9 range: 0 becomes 1, and 12 becomes 9.
+        int blockSize = level;
+        if (level < 1)
+        {
+            blockSize = 1;
+        }
+        else if (level > 9)
+        {
+            blockSize = 9;
+        }
+        Module.BwtCompressInit(_State, blockSize, 2, 30);
+    }
+
+    public virtual void Close()
+    {
+        // Pending output must be written before the codec state ends, then the underlying stream
+        // is flushed.
+        Flush();
+        if (_State != null)
+        {
+            Module.BwtCompressEnd(_State);
+        }
+        _Stream.Flush();
+        _Position = 0L;
+    }
+
+    public virtual void WriteByte(byte value)
+    {
+        // After the state pointer is null, single-byte writes are dropped silently.
+        if (_State != null)
+        {
+            byte[] bytes = new byte[1];
+            bytes[0] = value;
+            Write(bytes, 0, 1);
+        }
+    }
+
+    public virtual long GetPosition()
+    {
+        return _Position;
+    }
+
+    /// <summary>
+    /// Grows the input buffer to at least size bytes, never smaller than 8192, and always points
+    /// the state's input pointer at it. The count is set only when the buffer grows.
+    /// </summary>
+    private int EnsureInputBuffer(int size)
+    {
+        if (_InBufferSize < size)
+        {
+            Module.FreeBuffer(_InBuffer);
+            int newSize;
+            if (size < 8192)
+            {
+                // A 100-byte request still allocates 8192 bytes, so small writes reuse one buffer.
+                newSize = 8192;
+            }
+            else
+            {
+                newSize = size;
+            }
+            _InBufferSize = newSize;
+            _InBuffer = (sbyte*)Module.AllocBuffer((uint)_InBufferSize);
+            *(int*)((byte*)_State + 4) = size;
+        }
+        *(int*)_State = (int)_InBuffer;
+        return _InBufferSize;
+    }
+}

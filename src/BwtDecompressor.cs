@@ -1,0 +1,137 @@
+using System.IO;
+
+/// <summary>
+/// Decompresses data read with the block-sorting (Burrows-Wheeler) codec.
+/// </summary>
+internal unsafe partial class BwtDecompressor : Iibs
+{
+    Stream _Stream;
+    long _Position;
+    BwtState* _State;
+    sbyte* _OutBuffer;
+    sbyte* _InBuffer;
+    byte[] _ReadBuffer;
+    int _InBufferSize;
+    int _Available;
+    int _ReadOffset;
+    bool _EndOfStream;
+
+    /// <summary>
+    /// Output goes to an 8192-byte native buffer, and compressed input is read into the 8192-byte
+    /// managed buffer.
+    /// </summary>
+    public BwtDecompressor(Stream stream, int level)
+    {
+        _Stream = stream;
+        _Position = 0L;
+        _EndOfStream = false;
+        _OutBuffer = (sbyte*)Module.AllocBuffer(8192u);
+        _ReadBuffer = new byte[8192];
+        _InBuffer = null;
+        _InBufferSize = 0;
+        _State = (BwtState*)Module.AllocBuffer(48u);
+        *(int*)((byte*)_State + 8) = 0;
+        *(int*)((byte*)_State + 12) = 0;
+        *(int*)((byte*)_State + 24) = 0;
+        *(int*)((byte*)_State + 28) = 0;
+        *(int*)((byte*)_State + 32) = 0;
+        *(int*)_State = 0;
+        *(int*)((byte*)_State + 4) = 0;
+        *(int*)((byte*)_State + 16) = (int)_OutBuffer;
+        *(int*)((byte*)_State + 20) = 8192;
+        *(int*)((byte*)_State + 36) = 0;
+        *(int*)((byte*)_State + 40) = 0;
+        *(int*)((byte*)_State + 44) = 0;
+        Module.BwtDecompressInit(_State, level, 0);
+    }
+
+    public virtual void Close()
+    {
+        // Codec state is ended only while the pointer is still set.
+        if (_State != null)
+        {
+            Module.BwtDecompressEnd(_State);
+        }
+    }
+
+    /// <summary>
+    /// Nothing is buffered for writing, so Flush has no work.
+    /// </summary>
+    public virtual void Flush()
+    {
+    }
+
+    public virtual int ReadByte()
+    {
+        byte[] bytes = new byte[1];
+        // A zero-byte read means end of data, reported as -1 as Stream.ReadByte requires.
+        if (Read(bytes, 0, 1) > 0)
+        {
+            return bytes[0];
+        }
+        return -1;
+    }
+
+    public virtual long GetPosition()
+    {
+        return _Position;
+    }
+
+    public virtual bool CanSeek
+    {
+        get { return _Stream.CanSeek; }
+    }
+
+    public virtual long Seek(long offset, SeekOrigin origin)
+    {
+        return _Stream.Seek(offset, origin);
+    }
+
+    private int EnsureInputBuffer(int size)
+    {
+        // Reallocate only when the codec has taken all pending input (count at offset 4 is zero);
+        // freeing the buffer earlier would lose unread input.
+        if (0 == *(int*)((byte*)_State + 4) && _InBufferSize < size)
+        {
+            Module.FreeBuffer(_InBuffer);
+            int newSize;
+            if (size < 8192)
+            {
+                newSize = 8192;
+            }
+            else
+            {
+                newSize = size;
+            }
+            _InBufferSize = newSize;
+            _InBuffer = (sbyte*)Module.AllocBuffer((uint)_InBufferSize);
+            *(int*)((byte*)_State + 4) = 0;
+            *(int*)_State = (int)_InBuffer;
+        }
+        return _InBufferSize;
+    }
+
+    /// <summary>
+    /// Returns how many bytes the codec wrote into the output buffer and resets that buffer for the
+    /// next call. With 3000 bytes of space left, 8192 - 3000 = 5192 bytes are available at offset
+    /// 0.
+    /// </summary>
+    private int TakeOutput()
+    {
+        uint availableOut = *(uint*)((byte*)_State + 20);
+        // All 8192 bytes free means nothing was produced.
+        if (availableOut < 8192u)
+        {
+            int produced = 8192 - (int)availableOut;
+            if (produced > 0)
+            {
+                _Available = produced;
+                _ReadOffset = 0;
+                *(int*)((byte*)_State + 16) = (int)_OutBuffer;
+                *(int*)((byte*)_State + 20) = 8192;
+                return produced;
+            }
+        }
+        return 0;
+    }
+}

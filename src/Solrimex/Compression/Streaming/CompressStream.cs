@@ -1,0 +1,156 @@
+using System;
+using System.Runtime.InteropServices;
+using System.IO;
+
+namespace Solrimex.Compression.Streaming
+{
+    /// <summary>
+    /// Supports compression and decompression streams.
+    /// </summary>
+    [ComVisible(false)]
+    public class CompressStream : Stream, IDisposable
+    {
+        bool _Disposed;
+        /// <summary>
+        /// Every Stream member that forwards here needs this set; after Dispose it is null and
+        /// those calls throw NullReferenceException.
+        /// </summary>
+        Ibss _Algorithm;
+
+        /// <summary>
+        /// Disposes this Stream.
+        /// </summary>
+        public new void Dispose()
+        {
+            // Repeated Dispose calls do nothing after the first.
+            if (!_Disposed)
+            {
+                _Disposed = true;
+                // Dropping the reference does not call Close on the algorithm, so buffered output
+                // is written only if Close was called before this.
+                _Algorithm = null;
+                GC.SuppressFinalize(this);
+            }
+        }
+
+        /// <summary>
+        /// Override inherited property from Stream.
+        /// </summary>
+        public override bool CanRead { get { return false; } }
+
+        /// <summary>
+        /// Override inherited method from Stream.
+        /// </summary>
+        /// <param name="buffer"> Buffer of bytes to be read. </param>
+        /// <param name="offset"> Zero-based offset. </param>
+        /// <param name="count"> Number of byte.</param>
+        /// <returns></returns>
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// Override inherited method from Stream.
+        /// </summary>
+        /// <returns> Byte value. </returns>
+        public override int ReadByte()
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// Override inherited property from Stream.
+        /// </summary>
+        public override bool CanSeek { get { return false; } }
+
+        /// <summary>
+        /// Override inherited method from Stream.
+        /// </summary>
+        /// <param name="offset"> Zero based offset. </param>
+        /// <param name="origin"> Used when calling inherited method. </param>
+        /// <returns></returns>
+        public override long Seek(long offset, SeekOrigin origin)
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// Override inherited property from Stream.
+        /// </summary>
+        public override long Length
+        {
+            // Length reports the algorithm's position counter rather than a stream length;
+            // Position itself is not supported.
+            get { return _Algorithm.GetPosition(); }
+        }
+
+        /// <summary>
+        /// Override inherited method from Stream.
+        /// </summary>
+        /// <param name="value"> New length of stream. </param>
+        public override void SetLength(long value)
+        {
+            throw new NotSupportedException();
+        }
+
+        /// <summary>
+        /// Override inherited property from Stream.
+        /// </summary>
+        public override long Position
+        {
+            get
+            {
+                throw new NotSupportedException();
+            }
+            set
+            {
+                throw new NotSupportedException();
+            }
+        }
+
+        /// <summary>
+        /// Override inherited property from Stream.
+        /// </summary>
+        public override bool CanWrite
+        { get { return true; } }
+
+        /// <summary>
+        /// Override inherited method from Stream.
+        /// </summary>
+        public override void Close()
+        {
+            // Close goes to the algorithm, which flushes its pending output; base Stream.Close is
+            // not called.
+            _Algorithm.Close();
+        }
+
+        /// <summary>
+        /// Override inherited method from Stream.
+        /// </summary>
+        public override void Flush()
+        {
+            _Algorithm.Flush();
+        }
+
+        /// <summary>
+        /// Override inherited method from Stream.
+        /// </summary>
+        /// <param name="buffer"> Buffer of bytes to write. </param>
+        /// <param name="offset"> Zero-based offset. </param>
+        /// <param name="count"> Number of byte. </param>
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            _Algorithm.Write(buffer, offset, count);
+        }
+
+        /// <summary>
+        /// Override inherited method from Stream.
+        /// </summary>
+        /// <param name="value"> Byte value. </param>
+        public override void WriteByte(byte value)
+        {
+            _Algorithm.WriteByte(value);
+        }
+    }
+}
