@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 
 /// <summary>
@@ -72,6 +73,41 @@ internal unsafe partial class BwtCompressor : Ibss
         }
     }
 
+    /// <summary>
+    /// Compresses count bytes with BZ_RUN until the codec has taken them all, writing its output
+    /// to the stream; a count of 0 writes nothing.
+    /// </summary>
+    public virtual void Write(byte[] buffer, int offset, int count)
+    {
+        EnsureInputBuffer(count);
+        new ReadOnlySpan<byte>(buffer, offset, count).CopyTo(new Span<byte>(_InBuffer, count));
+        *(int*)((byte*)_State + 4) = count;
+        while (*(int*)((byte*)_State + 4) != 0)
+        {
+            // BZ_RUN is 0, answered by BZ_RUN_OK, 1.
+            if (Module.BwtCompress(_State, 0) != 1)
+            {
+                throw new IOException("The block-sorting codec refused the data.");
+            }
+            WriteOutput();
+        }
+        _Position = _Position + count;
+    }
+
+    /// <summary>
+    /// Ends the compressed stream with BZ_FINISH (2), writing all output, while the codec answers
+    /// BZ_FINISH_OK (3). A finished stream answers with an error code and adds nothing.
+    /// </summary>
+    public virtual void Flush()
+    {
+        int result;
+        do
+        {
+            result = Module.BwtCompress(_State, 2);
+            WriteOutput();
+        } while (result == 3);
+    }
+
     public virtual long GetPosition()
     {
         return _Position;
@@ -102,5 +138,16 @@ internal unsafe partial class BwtCompressor : Ibss
         }
         *(int*)_State = (int)_InBuffer;
         return _InBufferSize;
+    }
+
+    /// <summary>
+    /// Writes the bytes that the codec put into the output buffer to the stream, and points the
+    /// output pointer and space left back at the empty buffer.
+    /// </summary>
+    private void WriteOutput()
+    {
+        _Stream.Write(new ReadOnlySpan<byte>(_OutBuffer, 8192 - *(int*)((byte*)_State + 20)));
+        *(int*)((byte*)_State + 16) = (int)_OutBuffer;
+        *(int*)((byte*)_State + 20) = 8192;
     }
 }

@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Decompresses data read with the block-sorting (Burrows-Wheeler) codec.
@@ -70,6 +72,43 @@ internal unsafe partial class BwtDecompressor : Iibs
             return bytes[0];
         }
         return -1;
+    }
+
+    /// <summary>
+    /// Hands out the decompressed bytes waiting in the output buffer, decompressing more when none
+    /// wait; 0 once the bzip2 stream has ended. Corrupt or cut-off data throws IOException.
+    /// </summary>
+    public virtual int Read(byte[] buffer, int offset, int count)
+    {
+        while (_Available == 0 && !_EndOfStream)
+        {
+            if (0 == *(int*)((byte*)_State + 4))
+            {
+                int read = _Stream.Read(_ReadBuffer, 0, 8192);
+                if (read == 0)
+                {
+                    throw new IOException("The compressed data ends before its stream does.");
+                }
+                EnsureInputBuffer(read);
+                Marshal.Copy(_ReadBuffer, 0, (IntPtr)_InBuffer, read);
+                *(int*)_State = (int)_InBuffer;
+                *(int*)((byte*)_State + 4) = read;
+            }
+            // BZ_OK is 0 and BZ_STREAM_END 4; any other answer means corrupt data.
+            int result = Module.BwtDecompress(_State);
+            if (result != 0 && result != 4)
+            {
+                throw new IOException("The compressed data is corrupt.");
+            }
+            _EndOfStream = result == 4;
+            TakeOutput();
+        }
+        int taken = Math.Min(count, _Available);
+        Marshal.Copy((IntPtr)(_OutBuffer + _ReadOffset), buffer, offset, taken);
+        _ReadOffset = _ReadOffset + taken;
+        _Available = _Available - taken;
+        _Position = _Position + taken;
+        return taken;
     }
 
     public virtual long GetPosition()

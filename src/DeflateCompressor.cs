@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 
 /// <summary>
@@ -16,6 +17,33 @@ internal unsafe partial class DeflateCompressor : Ibss
     byte* _InBuffer;
     int _InBufferSize;
 
+    public DeflateCompressor(Stream stream, int level)
+    {
+        _Stream = stream;
+        _Position = 0L;
+        _OutBuffer = (byte*)Module.AllocBuffer(8192u);
+        _InBuffer = null;
+        _InBufferSize = 0;
+        // 56-byte state block shared with the native codec: offset 12 is the output pointer and 16
+        // the output space left.
+        _State = (DeflateState*)Module.AllocBuffer(56u);
+        *(int*)_State = 0;
+        *(int*)((byte*)_State + 4) = 0;
+        *(int*)((byte*)_State + 8) = 0;
+        *(int*)((byte*)_State + 12) = (int)_OutBuffer;
+        *(int*)((byte*)_State + 16) = 8192;
+        *(int*)((byte*)_State + 20) = 0;
+        *(int*)((byte*)_State + 24) = 0;
+        *(int*)((byte*)_State + 28) = 0;
+        *(int*)((byte*)_State + 32) = 0;
+        *(int*)((byte*)_State + 36) = 0;
+        *(int*)((byte*)_State + 40) = 0;
+        *(int*)((byte*)_State + 44) = 0;
+        *(int*)((byte*)_State + 48) = 0;
+        *(int*)((byte*)_State + 52) = 0;
+        Module.DeflateInit(_State, level);
+    }
+
     public virtual void Close()
     {
         // Flush before ending the codec so the final compressed bytes reach the stream.
@@ -33,6 +61,41 @@ internal unsafe partial class DeflateCompressor : Ibss
         byte[] bytes = new byte[1];
         bytes[0] = value;
         Write(bytes, 0, 1);
+    }
+
+    /// <summary>
+    /// Compresses count bytes with Z_NO_FLUSH until the codec has taken them all, writing its
+    /// output to the stream; a count of 0 writes nothing.
+    /// </summary>
+    public virtual void Write(byte[] buffer, int offset, int count)
+    {
+        EnsureInputBuffer(count);
+        new ReadOnlySpan<byte>(buffer, offset, count).CopyTo(new Span<byte>(_InBuffer, count));
+        *(int*)((byte*)_State + 4) = count;
+        while (*(int*)((byte*)_State + 4) != 0)
+        {
+            // Z_NO_FLUSH is 0, answered by Z_OK, 0.
+            if (Module.Deflate(_State, 0) != 0)
+            {
+                throw new IOException("The deflate codec refused the data.");
+            }
+            WriteOutput();
+        }
+        _Position = _Position + count;
+    }
+
+    /// <summary>
+    /// Ends the compressed stream with Z_FINISH (4), writing all output, while the codec answers
+    /// Z_OK (0). A finished stream answers Z_STREAM_END at once and adds nothing.
+    /// </summary>
+    public virtual void Flush()
+    {
+        int result;
+        do
+        {
+            result = Module.Deflate(_State, 4);
+            WriteOutput();
+        } while (result == 0);
     }
 
     public virtual long GetPosition()
@@ -64,5 +127,16 @@ internal unsafe partial class DeflateCompressor : Ibss
         }
         *(int*)_State = (int)_InBuffer;
         return _InBufferSize;
+    }
+
+    /// <summary>
+    /// Writes the bytes that the codec put into the output buffer to the stream, and points the
+    /// output pointer and space left back at the empty buffer.
+    /// </summary>
+    private void WriteOutput()
+    {
+        _Stream.Write(new ReadOnlySpan<byte>(_OutBuffer, 8192 - *(int*)((byte*)_State + 16)));
+        *(int*)((byte*)_State + 12) = (int)_OutBuffer;
+        *(int*)((byte*)_State + 16) = 8192;
     }
 }

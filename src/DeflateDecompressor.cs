@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Runtime.InteropServices;
 
 /// <summary>
 /// Decompresses data read with the deflate codec.
@@ -15,6 +17,37 @@ internal unsafe partial class DeflateDecompressor : Iibs
     int _Available;
     int _ReadOffset;
     bool _EndOfStream;
+
+    /// <summary>
+    /// Output goes to an 8192-byte native buffer, and compressed input is read into the 8192-byte
+    /// managed buffer.
+    /// </summary>
+    public DeflateDecompressor(Stream stream, int level)
+    {
+        _Stream = stream;
+        _Position = 0L;
+        _EndOfStream = false;
+        _OutBuffer = (byte*)Module.AllocBuffer(8192u);
+        _ReadBuffer = new byte[8192];
+        _InBuffer = null;
+        _InBufferSize = 0;
+        _State = (DeflateState*)Module.AllocBuffer(56u);
+        *(int*)_State = 0;
+        *(int*)((byte*)_State + 4) = 0;
+        *(int*)((byte*)_State + 8) = 0;
+        *(int*)((byte*)_State + 12) = (int)_OutBuffer;
+        *(int*)((byte*)_State + 16) = 8192;
+        *(int*)((byte*)_State + 20) = 0;
+        *(int*)((byte*)_State + 24) = 0;
+        *(int*)((byte*)_State + 28) = 0;
+        *(int*)((byte*)_State + 32) = 0;
+        *(int*)((byte*)_State + 36) = 0;
+        *(int*)((byte*)_State + 40) = 0;
+        *(int*)((byte*)_State + 44) = 0;
+        *(int*)((byte*)_State + 48) = 0;
+        *(int*)((byte*)_State + 52) = 0;
+        Module.InflateInit(_State);
+    }
 
     public virtual void Close()
     {
@@ -39,6 +72,43 @@ internal unsafe partial class DeflateDecompressor : Iibs
             return bytes[0];
         }
         return -1;
+    }
+
+    /// <summary>
+    /// Hands out the decompressed bytes waiting in the output buffer, decompressing more when none
+    /// wait; 0 once the zlib stream has ended. Corrupt or cut-off data throws IOException.
+    /// </summary>
+    public virtual int Read(byte[] buffer, int offset, int count)
+    {
+        while (_Available == 0 && !_EndOfStream)
+        {
+            if (0 == *(int*)((byte*)_State + 4))
+            {
+                int read = _Stream.Read(_ReadBuffer, 0, 8192);
+                if (read == 0)
+                {
+                    throw new IOException("The compressed data ends before its stream does.");
+                }
+                EnsureInputBuffer(read);
+                Marshal.Copy(_ReadBuffer, 0, (IntPtr)_InBuffer, read);
+                *(int*)_State = (int)_InBuffer;
+                *(int*)((byte*)_State + 4) = read;
+            }
+            // Z_OK is 0 and Z_STREAM_END 1; any other answer means corrupt data.
+            int result = Module.Inflate(_State, 0);
+            if (result != 0 && result != 1)
+            {
+                throw new IOException("The compressed data is corrupt.");
+            }
+            _EndOfStream = result == 1;
+            TakeOutput();
+        }
+        int taken = Math.Min(count, _Available);
+        Marshal.Copy((IntPtr)(_OutBuffer + _ReadOffset), buffer, offset, taken);
+        _ReadOffset = _ReadOffset + taken;
+        _Available = _Available - taken;
+        _Position = _Position + taken;
+        return taken;
     }
 
     public virtual long GetPosition()

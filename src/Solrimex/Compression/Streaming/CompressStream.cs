@@ -18,6 +18,30 @@ namespace Solrimex.Compression.Streaming
         Ibss _Algorithm;
 
         /// <summary>
+        /// Creates a stream that compresses the bytes written to it into another stream.
+        /// </summary>
+        /// <param name="stream"> Stream that receives the compressed bytes. </param>
+        /// <param name="algorithm"> Compression algorithm. </param>
+        /// <param name="level"> Compression level. </param>
+        public CompressStream(Stream stream, Algorithm algorithm, CompressionLevel level)
+        {
+            switch (algorithm)
+            {
+                case Algorithm.None:
+                    _Algorithm = new StoredCompressor(stream, (int)level);
+                    break;
+                case Algorithm.Deflate:
+                    _Algorithm = new DeflateCompressor(stream, (int)level);
+                    break;
+                case Algorithm.BurrowsWheeler:
+                    _Algorithm = new BwtCompressor(stream, (int)level);
+                    break;
+                default:
+                    throw new ArgumentOutOfRangeException("algorithm");
+            }
+        }
+
+        /// <summary>
         /// Disposes this Stream.
         /// </summary>
         public new void Dispose()

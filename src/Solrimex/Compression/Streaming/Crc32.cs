@@ -14,6 +14,15 @@ namespace Solrimex.Compression.Streaming
         uint _crc32;
 
         /// <summary>
+        /// Creates a checksum that starts at 0, using zlib's CRC-32 table.
+        /// </summary>
+        public unsafe Crc32()
+        {
+            Crc32Table = Module.CrcTable();
+            _crc32 = 0;
+        }
+
+        /// <summary>
         /// Gets the current CRC-32 checksum.
         /// </summary>
         public uint Crc()

@@ -21,6 +21,16 @@ namespace Solrimex.Compression.Streaming
         Crc32 _Crc;
 
         /// <summary>
+        /// Wraps a stream with a new CRC-32 checksum.
+        /// </summary>
+        /// <param name="stream"> Stream to read from or write to. </param>
+        public Crc32Stream(Stream stream)
+        {
+            _Stream = stream;
+            _Crc = new Crc32();
+        }
+
+        /// <summary>
         /// Disposes this Stream.
         /// </summary>
         public new void Dispose()

@@ -19,6 +19,30 @@ namespace Solrimex.Compression.Streaming
         Iibs _Algorithm;
 
         /// <summary>
+        /// Creates a stream that reads the decompressed bytes of another stream.
+        /// </summary>
+        /// <param name="stream"> Stream that holds the compressed bytes. </param>
+        /// <param name="algorithm"> Algorithm the bytes were compressed with. </param>
+        public DecompressStream(Stream stream, Algorithm algorithm)
+        {
+            // Level 0: bzip2 takes it as its verbosity, and 0 prints nothing.
+            switch (algorithm)
+            {
+                case Algorithm.None:
+                    _Algorithm = new StoredDecompressor(stream, 0);
+                    break;
+                case Algorithm.Deflate:
+                    _Algorithm = new DeflateDecompressor(stream, 0);
+                    break;
+                case Algorithm.BurrowsWheeler:
+                    _Algorithm = new BwtDecompressor(stream, 0);
+                    break;
+                default:
+                    throw new ArgumentOutOfRangeException("algorithm");
+            }
+        }
+
+        /// <summary>
         /// Disposes this stream.
         /// </summary>
         public new void Dispose()
