@@ -26,9 +26,6 @@ internal class StoredCompressor : Ibss
     public virtual void Flush()
     {
         _Stream.Flush();
-        // Flush also resets the position counter, so Length counts only the bytes written since
-        // the last flush.
-        _Position = 0L;
     }
 
     public virtual void Write(byte[] buffer, int offset, int count)

@@ -17,19 +17,23 @@ internal class StoredDecompressor : Iibs
     public virtual void Close()
     {
         Flush();
+        _Position = 0L;
     }
 
     public virtual void Flush()
     {
         _Stream.Flush();
-        _Position = 0L;
     }
 
     public virtual int ReadByte()
     {
-        // The counter goes up even when ReadByte returns -1 at end of stream.
-        _Position = _Position + 1L;
-        return _Stream.ReadByte();
+        int value = _Stream.ReadByte();
+        // The counter goes up only when a byte was read, not for -1 at end of stream.
+        if (value != -1)
+        {
+            _Position = _Position + 1L;
+        }
+        return value;
     }
 
     public virtual long GetPosition()

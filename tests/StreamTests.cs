@@ -59,9 +59,29 @@ public class StreamTests
         CompressStream stream = new CompressStream(target, Algorithm.None, CompressionLevel.Normal);
         stream.Write(data, 0, data.Length - 1);
         stream.WriteByte(data[data.Length - 1]);
+        stream.Flush();
         Assert.Equal(data.Length, stream.Length);
         stream.Close();
-        Assert.Equal(data, Decompress(Algorithm.None, target.ToArray()));
+        DecompressStream reader = new DecompressStream(new MemoryStream(target.ToArray()), Algorithm.None);
+        byte[] back = new byte[data.Length];
+        Assert.Equal(data.Length, reader.Read(back, 0, back.Length));
+        reader.Flush();
+        Assert.Equal(data.Length, reader.Length);
+        Assert.Equal(data, back);
+    }
+
+    [Theory]
+    [InlineData(Algorithm.Deflate)]
+    [InlineData(Algorithm.BurrowsWheeler)]
+    public void DisposeWithoutCloseWritesTheEnd(Algorithm algorithm)
+    {
+        byte[] data = Data();
+        MemoryStream target = new MemoryStream();
+        using (CompressStream stream = new CompressStream(target, algorithm, CompressionLevel.Normal))
+        {
+            stream.Write(data, 0, data.Length);
+        }
+        Assert.Equal(data, Decompress(algorithm, target.ToArray()));
     }
 
     [Fact]

@@ -50,8 +50,8 @@ namespace Solrimex.Compression.Streaming
             if (!_Disposed)
             {
                 _Disposed = true;
-                // Dropping the reference does not call Close on the algorithm, so buffered output
-                // is written only if Close was called before this.
+                // Close writes the buffered output before the reference is dropped.
+                _Algorithm.Close();
                 _Algorithm = null;
                 GC.SuppressFinalize(this);
             }

@@ -47,10 +47,11 @@ namespace Solrimex.Compression.Streaming
         /// </summary>
         public new void Dispose()
         {
-            // Only the first Dispose clears the algorithm; the algorithm is not closed here.
+            // Only the first Dispose closes and clears the algorithm.
             if (!_Disposed)
             {
                 _Disposed = true;
+                _Algorithm.Close();
                 _Algorithm = null;
                 GC.SuppressFinalize(this);
             }
