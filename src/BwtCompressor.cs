@@ -4,7 +4,7 @@ using System.IO;
 /// <summary>
 /// Compresses written data with the block-sorting (Burrows-Wheeler) codec.
 /// </summary>
-internal unsafe partial class BwtCompressor : Ibss
+internal unsafe class BwtCompressor : ICompressor
 {
     Stream _Stream;
     long _Position;
@@ -18,12 +18,12 @@ internal unsafe partial class BwtCompressor : Ibss
         _Stream = stream;
         _Position = 0L;
         // 8192-byte output buffer; its address and size are written into the state block below.
-        _OutBuffer = (sbyte*)Module.AllocBuffer(8192u);
+        _OutBuffer = (sbyte*)NativeCodec.AllocBuffer(8192u);
         _InBuffer = null;
         _InBufferSize = 0;
         // 48-byte state block shared with the native codec: offset 0 is the input pointer, 4 the
         // input count, 16 the output pointer and 20 the output space left.
-        _State = (BwtState*)Module.AllocBuffer(48u);
+        _State = (BwtState*)NativeCodec.AllocBuffer(48u);
         *(int*)((byte*)_State + 8) = 0;
         *(int*)((byte*)_State + 12) = 0;
         *(int*)((byte*)_State + 24) = 0;
@@ -46,7 +46,7 @@ internal unsafe partial class BwtCompressor : Ibss
         {
             blockSize = 9;
         }
-        Module.BwtCompressInit(_State, blockSize, 2, 30);
+        NativeCodec.BwtCompressInit(_State, blockSize, 2, 30);
     }
 
     public virtual void Close()
@@ -56,7 +56,7 @@ internal unsafe partial class BwtCompressor : Ibss
         Flush();
         if (_State != null)
         {
-            Module.BwtCompressEnd(_State);
+            NativeCodec.BwtCompressEnd(_State);
         }
         _Stream.Flush();
         _Position = 0L;
@@ -85,7 +85,7 @@ internal unsafe partial class BwtCompressor : Ibss
         while (*(int*)((byte*)_State + 4) != 0)
         {
             // BZ_RUN is 0, answered by BZ_RUN_OK, 1.
-            if (Module.BwtCompress(_State, 0) != 1)
+            if (NativeCodec.BwtCompress(_State, 0) != 1)
             {
                 throw new IOException("The block-sorting codec refused the data.");
             }
@@ -103,7 +103,7 @@ internal unsafe partial class BwtCompressor : Ibss
         int result;
         do
         {
-            result = Module.BwtCompress(_State, 2);
+            result = NativeCodec.BwtCompress(_State, 2);
             WriteOutput();
         } while (result == 3);
     }
@@ -121,7 +121,7 @@ internal unsafe partial class BwtCompressor : Ibss
     {
         if (_InBufferSize < size)
         {
-            Module.FreeBuffer(_InBuffer);
+            NativeCodec.FreeBuffer(_InBuffer);
             int newSize;
             if (size < 8192)
             {
@@ -133,7 +133,7 @@ internal unsafe partial class BwtCompressor : Ibss
                 newSize = size;
             }
             _InBufferSize = newSize;
-            _InBuffer = (sbyte*)Module.AllocBuffer((uint)_InBufferSize);
+            _InBuffer = (sbyte*)NativeCodec.AllocBuffer((uint)_InBufferSize);
             *(int*)((byte*)_State + 4) = size;
         }
         *(int*)_State = (int)_InBuffer;

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 /// <summary>
 /// Decompresses data read with the block-sorting (Burrows-Wheeler) codec.
 /// </summary>
-internal unsafe partial class BwtDecompressor : Iibs
+internal unsafe class BwtDecompressor : IDecompressor
 {
     Stream _Stream;
     long _Position;
@@ -27,11 +27,11 @@ internal unsafe partial class BwtDecompressor : Iibs
         _Stream = stream;
         _Position = 0L;
         _EndOfStream = false;
-        _OutBuffer = (sbyte*)Module.AllocBuffer(8192u);
+        _OutBuffer = (sbyte*)NativeCodec.AllocBuffer(8192u);
         _ReadBuffer = new byte[8192];
         _InBuffer = null;
         _InBufferSize = 0;
-        _State = (BwtState*)Module.AllocBuffer(48u);
+        _State = (BwtState*)NativeCodec.AllocBuffer(48u);
         *(int*)((byte*)_State + 8) = 0;
         *(int*)((byte*)_State + 12) = 0;
         *(int*)((byte*)_State + 24) = 0;
@@ -44,7 +44,7 @@ internal unsafe partial class BwtDecompressor : Iibs
         *(int*)((byte*)_State + 36) = 0;
         *(int*)((byte*)_State + 40) = 0;
         *(int*)((byte*)_State + 44) = 0;
-        Module.BwtDecompressInit(_State, level, 0);
+        NativeCodec.BwtDecompressInit(_State, level, 0);
     }
 
     public virtual void Close()
@@ -52,7 +52,7 @@ internal unsafe partial class BwtDecompressor : Iibs
         // Codec state is ended only while the pointer is still set.
         if (_State != null)
         {
-            Module.BwtDecompressEnd(_State);
+            NativeCodec.BwtDecompressEnd(_State);
         }
     }
 
@@ -95,7 +95,7 @@ internal unsafe partial class BwtDecompressor : Iibs
                 *(int*)((byte*)_State + 4) = read;
             }
             // BZ_OK is 0 and BZ_STREAM_END 4; any other answer means corrupt data.
-            int result = Module.BwtDecompress(_State);
+            int result = NativeCodec.BwtDecompress(_State);
             if (result != 0 && result != 4)
             {
                 throw new IOException("The compressed data is corrupt.");
@@ -132,7 +132,7 @@ internal unsafe partial class BwtDecompressor : Iibs
         // freeing the buffer earlier would lose unread input.
         if (0 == *(int*)((byte*)_State + 4) && _InBufferSize < size)
         {
-            Module.FreeBuffer(_InBuffer);
+            NativeCodec.FreeBuffer(_InBuffer);
             int newSize;
             if (size < 8192)
             {
@@ -143,7 +143,7 @@ internal unsafe partial class BwtDecompressor : Iibs
                 newSize = size;
             }
             _InBufferSize = newSize;
-            _InBuffer = (sbyte*)Module.AllocBuffer((uint)_InBufferSize);
+            _InBuffer = (sbyte*)NativeCodec.AllocBuffer((uint)_InBufferSize);
             *(int*)((byte*)_State + 4) = 0;
             *(int*)_State = (int)_InBuffer;
         }

@@ -3,7 +3,7 @@ using System.IO;
 /// <summary>
 /// Algorithm that writes compressed data to an underlying stream.
 /// </summary>
-internal interface Ibss
+internal interface ICompressor
 {
     /// <summary>
     /// Close is expected to flush pending output and end the codec state.
@@ -21,7 +21,7 @@ internal interface Ibss
 /// <summary>
 /// Algorithm that reads decompressed data from an underlying stream.
 /// </summary>
-internal interface Iibs
+internal interface IDecompressor
 {
     /// <summary>
     /// Seeking moves the underlying stream, not a position in the decompressed data.

@@ -4,7 +4,7 @@ using System.IO;
 /// <summary>
 /// Compresses written data with the deflate codec.
 /// </summary>
-internal unsafe partial class DeflateCompressor : Ibss
+internal unsafe class DeflateCompressor : ICompressor
 {
     /// <summary>
     /// Per-instance state for one deflate compression; the state block holds input pointer and
@@ -21,12 +21,12 @@ internal unsafe partial class DeflateCompressor : Ibss
     {
         _Stream = stream;
         _Position = 0L;
-        _OutBuffer = (byte*)Module.AllocBuffer(8192u);
+        _OutBuffer = (byte*)NativeCodec.AllocBuffer(8192u);
         _InBuffer = null;
         _InBufferSize = 0;
         // 56-byte state block shared with the native codec: offset 12 is the output pointer and 16
         // the output space left.
-        _State = (DeflateState*)Module.AllocBuffer(56u);
+        _State = (DeflateState*)NativeCodec.AllocBuffer(56u);
         *(int*)_State = 0;
         *(int*)((byte*)_State + 4) = 0;
         *(int*)((byte*)_State + 8) = 0;
@@ -41,7 +41,7 @@ internal unsafe partial class DeflateCompressor : Ibss
         *(int*)((byte*)_State + 44) = 0;
         *(int*)((byte*)_State + 48) = 0;
         *(int*)((byte*)_State + 52) = 0;
-        Module.DeflateInit(_State, level);
+        NativeCodec.DeflateInit(_State, level);
     }
 
     public virtual void Close()
@@ -50,7 +50,7 @@ internal unsafe partial class DeflateCompressor : Ibss
         Flush();
         if (_State != null)
         {
-            Module.DeflateEnd(_State);
+            NativeCodec.DeflateEnd(_State);
         }
         _Stream.Flush();
         _Position = 0L;
@@ -75,7 +75,7 @@ internal unsafe partial class DeflateCompressor : Ibss
         while (*(int*)((byte*)_State + 4) != 0)
         {
             // Z_NO_FLUSH is 0, answered by Z_OK, 0.
-            if (Module.Deflate(_State, 0) != 0)
+            if (NativeCodec.Deflate(_State, 0) != 0)
             {
                 throw new IOException("The deflate codec refused the data.");
             }
@@ -93,7 +93,7 @@ internal unsafe partial class DeflateCompressor : Ibss
         int result;
         do
         {
-            result = Module.Deflate(_State, 4);
+            result = NativeCodec.Deflate(_State, 4);
             WriteOutput();
         } while (result == 0);
     }
@@ -111,7 +111,7 @@ internal unsafe partial class DeflateCompressor : Ibss
     {
         if (_InBufferSize < size)
         {
-            Module.FreeBuffer(_InBuffer);
+            NativeCodec.FreeBuffer(_InBuffer);
             int newSize;
             if (size < 8192)
             {
@@ -122,7 +122,7 @@ internal unsafe partial class DeflateCompressor : Ibss
                 newSize = size;
             }
             _InBufferSize = newSize;
-            _InBuffer = (byte*)Module.AllocBuffer((uint)_InBufferSize);
+            _InBuffer = (byte*)NativeCodec.AllocBuffer((uint)_InBufferSize);
             *(int*)((byte*)_State + 4) = size;
         }
         *(int*)_State = (int)_InBuffer;

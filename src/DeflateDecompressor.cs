@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 /// <summary>
 /// Decompresses data read with the deflate codec.
 /// </summary>
-internal unsafe partial class DeflateDecompressor : Iibs
+internal unsafe class DeflateDecompressor : IDecompressor
 {
     Stream _Stream;
     long _Position;
@@ -27,11 +27,11 @@ internal unsafe partial class DeflateDecompressor : Iibs
         _Stream = stream;
         _Position = 0L;
         _EndOfStream = false;
-        _OutBuffer = (byte*)Module.AllocBuffer(8192u);
+        _OutBuffer = (byte*)NativeCodec.AllocBuffer(8192u);
         _ReadBuffer = new byte[8192];
         _InBuffer = null;
         _InBufferSize = 0;
-        _State = (DeflateState*)Module.AllocBuffer(56u);
+        _State = (DeflateState*)NativeCodec.AllocBuffer(56u);
         *(int*)_State = 0;
         *(int*)((byte*)_State + 4) = 0;
         *(int*)((byte*)_State + 8) = 0;
@@ -46,7 +46,7 @@ internal unsafe partial class DeflateDecompressor : Iibs
         *(int*)((byte*)_State + 44) = 0;
         *(int*)((byte*)_State + 48) = 0;
         *(int*)((byte*)_State + 52) = 0;
-        Module.InflateInit(_State);
+        NativeCodec.InflateInit(_State);
     }
 
     public virtual void Close()
@@ -54,7 +54,7 @@ internal unsafe partial class DeflateDecompressor : Iibs
         Flush();
         if (_State != null)
         {
-            Module.InflateEnd(_State);
+            NativeCodec.InflateEnd(_State);
         }
         _Stream.Flush();
         _Position = 0L;
@@ -95,7 +95,7 @@ internal unsafe partial class DeflateDecompressor : Iibs
                 *(int*)((byte*)_State + 4) = read;
             }
             // Z_OK is 0 and Z_STREAM_END 1; any other answer means corrupt data.
-            int result = Module.Inflate(_State, 0);
+            int result = NativeCodec.Inflate(_State, 0);
             if (result != 0 && result != 1)
             {
                 throw new IOException("The compressed data is corrupt.");
@@ -132,7 +132,7 @@ internal unsafe partial class DeflateDecompressor : Iibs
         // bytes are not freed.
         if (0 == *(int*)((byte*)_State + 4) && _InBufferSize < size)
         {
-            Module.FreeBuffer(_InBuffer);
+            NativeCodec.FreeBuffer(_InBuffer);
             int newSize;
             if (size < 8192)
             {
@@ -143,7 +143,7 @@ internal unsafe partial class DeflateDecompressor : Iibs
                 newSize = size;
             }
             _InBufferSize = newSize;
-            _InBuffer = (byte*)Module.AllocBuffer((uint)_InBufferSize);
+            _InBuffer = (byte*)NativeCodec.AllocBuffer((uint)_InBufferSize);
             *(int*)((byte*)_State + 4) = 0;
             *(int*)_State = (int)_InBuffer;
         }

@@ -3,7 +3,7 @@ using System.IO;
 /// <summary>
 /// Writes data to the underlying stream without compression.
 /// </summary>
-internal class StoredCompressor : Ibss
+internal class StoredCompressor : ICompressor
 {
     Stream _Stream;
     long _Position;

@@ -3,7 +3,7 @@ using System.IO;
 /// <summary>
 /// Reads data from the underlying stream without decompression.
 /// </summary>
-internal class StoredDecompressor : Iibs
+internal class StoredDecompressor : IDecompressor
 {
     Stream _Stream;
     long _Position;

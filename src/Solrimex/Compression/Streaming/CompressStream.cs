@@ -15,7 +15,7 @@ namespace Solrimex.Compression.Streaming
         /// Every Stream member that forwards here needs this set; after Dispose it is null and
         /// those calls throw NullReferenceException.
         /// </summary>
-        Ibss _Algorithm;
+        ICompressor _Algorithm;
 
         /// <summary>
         /// Creates a stream that compresses the bytes written to it into another stream.

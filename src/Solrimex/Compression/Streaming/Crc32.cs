@@ -18,7 +18,7 @@ namespace Solrimex.Compression.Streaming
         /// </summary>
         public unsafe Crc32()
         {
-            Crc32Table = Module.CrcTable();
+            Crc32Table = NativeCodec.CrcTable();
             _crc32 = 0;
         }
 

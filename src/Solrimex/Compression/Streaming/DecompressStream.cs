@@ -16,7 +16,7 @@ namespace Solrimex.Compression.Streaming
         /// Set to the reading algorithm; after Dispose it is null and forwarded calls throw
         /// NullReferenceException.
         /// </summary>
-        Iibs _Algorithm;
+        IDecompressor _Algorithm;
 
         /// <summary>
         /// Creates a stream that reads the decompressed bytes of another stream.

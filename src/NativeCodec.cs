@@ -11,7 +11,7 @@ using System.Runtime.InteropServices;
 /// input and output pointers and counts are copied in from the block, each address widened to the
 /// full pointer of the AllocBuffer block it falls in, and after the step they are copied back.
 /// </remarks>
-internal static unsafe class Module
+internal static unsafe class NativeCodec
 {
     const string BzLib = "libbz2.so.1.0";
     const string ZLib = "libz.so.1";
