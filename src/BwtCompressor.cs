@@ -9,8 +9,8 @@ internal unsafe class BwtCompressor : ICompressor
     Stream _Stream;
     long _Position;
     BwtState* _State;
-    sbyte* _OutBuffer;
-    sbyte* _InBuffer;
+    byte* _OutBuffer;
+    byte* _InBuffer;
     int _InBufferSize;
 
     public BwtCompressor(Stream stream, int level)
@@ -18,7 +18,7 @@ internal unsafe class BwtCompressor : ICompressor
         _Stream = stream;
         _Position = 0L;
         // 8192-byte output buffer; its address and size are written into the state block below.
-        _OutBuffer = (sbyte*)NativeCodec.AllocBuffer(8192u);
+        _OutBuffer = (byte*)NativeCodec.AllocBuffer(8192u);
         _InBuffer = null;
         _InBufferSize = 0;
         // 48-byte state block shared with the native codec: offset 0 is the input pointer, 4 the
@@ -133,7 +133,7 @@ internal unsafe class BwtCompressor : ICompressor
                 newSize = size;
             }
             _InBufferSize = newSize;
-            _InBuffer = (sbyte*)NativeCodec.AllocBuffer((uint)_InBufferSize);
+            _InBuffer = (byte*)NativeCodec.AllocBuffer((uint)_InBufferSize);
             *(int*)((byte*)_State + 4) = size;
         }
         *(int*)_State = (int)_InBuffer;

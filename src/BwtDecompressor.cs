@@ -10,8 +10,8 @@ internal unsafe class BwtDecompressor : IDecompressor
     Stream _Stream;
     long _Position;
     BwtState* _State;
-    sbyte* _OutBuffer;
-    sbyte* _InBuffer;
+    byte* _OutBuffer;
+    byte* _InBuffer;
     byte[] _ReadBuffer;
     int _InBufferSize;
     int _Available;
@@ -27,7 +27,7 @@ internal unsafe class BwtDecompressor : IDecompressor
         _Stream = stream;
         _Position = 0L;
         _EndOfStream = false;
-        _OutBuffer = (sbyte*)NativeCodec.AllocBuffer(8192u);
+        _OutBuffer = (byte*)NativeCodec.AllocBuffer(8192u);
         _ReadBuffer = new byte[8192];
         _InBuffer = null;
         _InBufferSize = 0;
@@ -143,7 +143,7 @@ internal unsafe class BwtDecompressor : IDecompressor
                 newSize = size;
             }
             _InBufferSize = newSize;
-            _InBuffer = (sbyte*)NativeCodec.AllocBuffer((uint)_InBufferSize);
+            _InBuffer = (byte*)NativeCodec.AllocBuffer((uint)_InBufferSize);
             *(int*)((byte*)_State + 4) = 0;
             *(int*)_State = (int)_InBuffer;
         }
