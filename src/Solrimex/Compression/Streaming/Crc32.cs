@@ -1,9 +1,10 @@
 using System;
 
 namespace Solrimex.Compression.Streaming
-{/// <summary>
- /// This is a class for computing Cyclic Redundancy Check -- CRC-32 checksums.
- /// </summary>
+{
+    /// <summary>
+    /// This is a class for computing Cyclic Redundancy Check -- CRC-32 checksums.
+    /// </summary>
     public class Crc32
     {
         /// <summary>
@@ -45,34 +46,34 @@ namespace Solrimex.Compression.Streaming
             {
                 // Number of full 8-byte groups; the unrolled loop below handles these. For 21
                 // bytes this is 2 groups, leaving 5 bytes.
-                uint arrayLength = (uint)(numberByte >> 3);
+                uint groups = (uint)(numberByte >> 3);
                 // Leaves only the remainder, numberByte mod 8; for 21 bytes this is 21 - 16 = 5.
-                numberByte = -8 * (int)arrayLength + numberByte;
+                numberByte = -8 * (int)groups + numberByte;
                 do
                 {
                     unchecked
                     {
                         // Each step takes one byte: the table entry for the low byte of (byte XOR
                         // crc), XORed with crc shifted right by 8.
-                        _crc32 = (uint)Crc32Table[(buf[offset] ^ _crc32) & 0xff] ^ (uint)(_crc32 >> 8);
+                        _crc32 = Crc32Table[(buf[offset] ^ _crc32) & 0xff] ^ (_crc32 >> 8);
                         offset++;
-                        _crc32 = (uint)Crc32Table[(buf[offset] ^ _crc32) & 0xff] ^ (uint)(_crc32 >> 8);
+                        _crc32 = Crc32Table[(buf[offset] ^ _crc32) & 0xff] ^ (_crc32 >> 8);
                         offset++;
-                        _crc32 = (uint)Crc32Table[(buf[offset] ^ _crc32) & 0xff] ^ (uint)(_crc32 >> 8);
+                        _crc32 = Crc32Table[(buf[offset] ^ _crc32) & 0xff] ^ (_crc32 >> 8);
                         offset++;
-                        _crc32 = (uint)Crc32Table[(buf[offset] ^ _crc32) & 0xff] ^ (uint)(_crc32 >> 8);
+                        _crc32 = Crc32Table[(buf[offset] ^ _crc32) & 0xff] ^ (_crc32 >> 8);
                         offset++;
-                        _crc32 = (uint)Crc32Table[(buf[offset] ^ _crc32) & 0xff] ^ (uint)(_crc32 >> 8);
+                        _crc32 = Crc32Table[(buf[offset] ^ _crc32) & 0xff] ^ (_crc32 >> 8);
                         offset++;
-                        _crc32 = (uint)Crc32Table[(buf[offset] ^ _crc32) & 0xff] ^ (uint)(_crc32 >> 8);
+                        _crc32 = Crc32Table[(buf[offset] ^ _crc32) & 0xff] ^ (_crc32 >> 8);
                         offset++;
-                        _crc32 = (uint)Crc32Table[(buf[offset] ^ _crc32) & 0xff] ^ (uint)(_crc32 >> 8);
+                        _crc32 = Crc32Table[(buf[offset] ^ _crc32) & 0xff] ^ (_crc32 >> 8);
                         offset++;
-                        _crc32 = (uint)Crc32Table[(buf[offset] ^ _crc32) & 0xff] ^ (uint)(_crc32 >> 8);
+                        _crc32 = Crc32Table[(buf[offset] ^ _crc32) & 0xff] ^ (_crc32 >> 8);
                         offset++;
-                        arrayLength--;
+                        groups--;
                     }
-                } while (arrayLength > 0);
+                } while (groups > 0);
             }
             // Zero bytes, or an exact multiple of 8, skip this loop; the do-while would otherwise
             // run at least once.
@@ -81,7 +82,7 @@ namespace Solrimex.Compression.Streaming
                 {
                     unchecked
                     {
-                        _crc32 = (uint)Crc32Table[(buf[offset] ^ _crc32) & 0xff] ^ (uint)(_crc32 >> 8);
+                        _crc32 = Crc32Table[(buf[offset] ^ _crc32) & 0xff] ^ (_crc32 >> 8);
                         offset++;
                         numberByte--;
                     }
