@@ -67,9 +67,7 @@ internal unsafe class BwtCompressor : ICompressor
         // After the state pointer is null, single-byte writes are dropped silently.
         if (_State != null)
         {
-            byte[] bytes = new byte[1];
-            bytes[0] = value;
-            Write(bytes, 0, 1);
+            Write(new byte[] { value }, 0, 1);
         }
     }
 

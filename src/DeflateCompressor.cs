@@ -58,9 +58,7 @@ internal unsafe class DeflateCompressor : ICompressor
 
     public virtual void WriteByte(byte value)
     {
-        byte[] bytes = new byte[1];
-        bytes[0] = value;
-        Write(bytes, 0, 1);
+        Write(new byte[] { value }, 0, 1);
     }
 
     /// <summary>

@@ -68,10 +68,10 @@ namespace Solrimex.Compression.Streaming
         /// <returns></returns>
         public override int Read(byte[] buffer, int offset, int count)
         {
-            // The checksum covers only the bytes actually read, count0, not the requested count.
-            int count0 = _Stream.Read(buffer,offset,count);
-            _Crc.UpdateCrc(buffer, offset, count0);
-            return count0;
+            // The checksum covers only the bytes actually read, not the requested count.
+            int read = _Stream.Read(buffer, offset, count);
+            _Crc.UpdateCrc(buffer, offset, read);
+            return read;
         }
 
         /// <summary>
@@ -80,15 +80,13 @@ namespace Solrimex.Compression.Streaming
         /// <returns> Byte value. </returns>
         public override int ReadByte()
         {
-            int ret = _Stream.ReadByte();
+            int value = _Stream.ReadByte();
             // -1 means end of stream and must not enter the checksum.
-            if (ret >= 0)
+            if (value >= 0)
             {
-                byte[] bytes = new byte[1];
-                bytes[0] = (byte)ret;
-                _Crc.UpdateCrc(bytes, 0, 1);
+                _Crc.UpdateCrc(new byte[] { (byte)value }, 0, 1);
             }
-            return ret;
+            return value;
         }
 
         /// <summary>
@@ -184,9 +182,7 @@ namespace Solrimex.Compression.Streaming
         /// <param name="value"> Byte value. </param>
         public override void WriteByte(byte value)
         {
-            byte[] bytes = new byte[1];
-            bytes[0] = value;
-            _Crc.UpdateCrc(bytes, 0, 1);
+            _Crc.UpdateCrc(new byte[] { value }, 0, 1);
             _Stream.WriteByte(value);
         }
     }
